@@ -5,6 +5,22 @@ using UnityEngine;
 
 namespace Hogtied.Shared
 {
+    /// <summary>What a vote is for. It travels as one byte.</summary>
+    public enum VoteKind : byte
+    {
+        Hogtie,
+        Untie,
+        Test,
+    }
+
+    /// <summary>Where a vote stands. It travels as one byte.</summary>
+    public enum VoteStatus : byte
+    {
+        Running,
+        Passed,
+        Failed,
+    }
+
     /// <summary>Where one vote stands.</summary>
     public sealed class VoteSnapshot
     {
