@@ -24,19 +24,7 @@ static class Program
 
     private static int Main(string[] args)
     {
-        _lan = args.Contains("--lan");
-        var port = Array.IndexOf(args, "--port");
-        _network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        _network.Port = port >= 0 ? int.Parse(args[port + 1]) : 7777;
-        _network.OnClientConnectedCallback += OnConnected;
-        _network.OnClientDisconnectCallback += OnDisconnected;
-        new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().disableSteam = _lan;
-        if (!args.Contains("--vanilla"))
-        {
-            Chainloader.Start();
-        }
-        Console.WriteLine("The game is ready: host NAME [ACCOUNT] or join NAME [ACCOUNT].");
-
+        Boot(args);
         new Thread(() =>
         {
             string line;
@@ -62,7 +50,24 @@ static class Program
         }
     }
 
-    private static bool Run(string line)
+    /// <summary>What the game does at start: its managers, then BepInEx's chainloader.</summary>
+    internal static void Boot(string[] args)
+    {
+        _lan = args.Contains("--lan");
+        var port = Array.IndexOf(args, "--port");
+        _network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        _network.Port = port >= 0 ? int.Parse(args[port + 1]) : 7777;
+        _network.OnClientConnectedCallback += OnConnected;
+        _network.OnClientDisconnectCallback += OnDisconnected;
+        new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().disableSteam = _lan;
+        if (!args.Contains("--vanilla"))
+        {
+            Chainloader.Start();
+        }
+        Console.WriteLine("The game is ready: host NAME [ACCOUNT] or join NAME [ACCOUNT].");
+    }
+
+    internal static bool Run(string line)
     {
         var space = line.IndexOf(' ');
         var verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();

@@ -149,10 +149,13 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        /// <summary>What the file held when it was opened, read once since each Bind rewrites it.</summary>
+        private readonly Dictionary<(string, string), string> _read;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
             _path = configPath;
+            _read = Read();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -161,7 +164,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, DefaultValue = defaultValue, Description = description, Value = defaultValue };
-            var text = Read().TryGetValue((section, key), out var found) ? found : null;
+            var text = _read.TryGetValue((section, key), out var found) ? found : null;
             try
             {
                 if (text != null)

@@ -374,6 +374,12 @@ namespace Unity.Netcode
 
         private void Handle(Connection from, byte kind, byte[] payload)
         {
+            // Whatever is still queued from a connection of an earlier session is dropped.
+            var current = IsServer ? _clients.TryGetValue(from.ClientId, out var known) && known == from : from == _server;
+            if (!current && !(IsServer && kind == JoinFrame))
+            {
+                return;
+            }
             var sender = IsServer ? from.ClientId : ServerClientId;
             var reader = new FastBufferReader(payload, Allocator.Temp);
             switch (kind)
