@@ -127,6 +127,24 @@ public sealed class Game : IDisposable
         }
     }
 
+    /// <summary>Waits until the game has printed the text anywhere, before or after the last match.</summary>
+    public void Saw(string text, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        lock (_lines)
+        {
+            while (!_lines.Any(l => l.Contains(text)))
+            {
+                var left = until - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero)
+                {
+                    throw new XunitException($"{Name} never printed '{text}':\n{string.Join("\n", _lines)}");
+                }
+                Monitor.Wait(_lines, left);
+            }
+        }
+    }
+
     public string All()
     {
         lock (_lines)

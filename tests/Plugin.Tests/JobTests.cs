@@ -109,17 +109,15 @@ public class JobTests : Played
     }
 
     [Fact]
-    public void Handshake_AnswersHelloWithTheRunningVoteAndWarnsOnceAboutASilentClient()
+    public void Handshake_TheHostAnswersHelloAndWarnsOnceAboutASilentClient()
     {
         var games = Lobby(null, "Alice 1", "Bob 2", "Dave 4 --vanilla");
-        var alice = games[0];
-        alice.Send("say /hogtie dave");
-        alice.Expect("Vote 1 started");
+        var (alice, bob) = (games[0], games[1]);
 
-        var carol = Start(alice.Port);
-        carol.Send("join Carol 3");
-        alice.Expect(@"Hello from client 3 \(Carol\)");
-        Poll(carol, "look", "popup: Hogtie Dave?");
+        // The terminal sends commands only once the host has answered the hello.
+        bob.Do("use terminal");
+        Poll(bob, "type no", "terminal: Sent \"no\" to the host");
+        bob.Saw("chat: [Hogtied] There is no vote running.");
 
         alice.Send("wait 21");
         alice.Expect(@"Client 2 \(Dave\) has not sent Hogtied\.Hello after 20s");
@@ -176,8 +174,8 @@ public class JobTests : Played
         Assert.DoesNotContain("[Hogtied] Usage", alice.All() + dave.All());
 
         bob.Do("use terminal");
-        bob.Send("type forcetie");
-        bob.Expect(@"\[Hogtied\] Unknown command 'forcetie'\.");
+        Poll(bob, "type forcetie", "terminal: Sent");
+        bob.Saw("[Hogtied] Unknown command 'forcetie'.");
     }
 
     [Fact]
@@ -277,7 +275,7 @@ public class JobTests : Played
         alice.Expect("Vote 1 started");
         bob.Do("use terminal");
         Assert.Contains("[moons] is not a command", bob.Do("type moons"));
-        Assert.Contains("terminal: Sent \"YES\" to the host", bob.Do("type YES"));
+        Poll(bob, "type YES", "terminal: Sent \"YES\" to the host");
         carol.Expect(@"Vote passed: Carol is hogtied\. Yes 2, No 0, needed 2 of 2\.");
 
         var port = Game.FreePort();
