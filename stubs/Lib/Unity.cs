@@ -1,6 +1,7 @@
 // Stand-in for Unity's engine (UnityEngine): objects, components and transforms, the frame loop
-// with Awake, Start, Update, OnGUI, OnDestroy and coroutines, real time, a little vector maths and
-// raycasts against the scene's colliders. Written from the plugin's calls, not from Unity's source.
+// with Awake, Start, Update, OnGUI, OnDestroy and coroutines, real time, a little vector maths,
+// raycasts against the scene's colliders and GUI text; with the Input System's keyboard and
+// Unity.Collections' Allocator. Written from the plugin's calls, not from Unity's source.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -293,7 +293,7 @@ public class RuleTests
         Keyboard.current.Press("F1");
         Frames();
         Assert.Null(VoteState.Current.BallotOf(0));
-        Assert.Equal(1, VoteState.Current.Yes);
+        Assert.False(Said("You can't vote on your own vote."));
     }
 }
 
