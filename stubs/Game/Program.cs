@@ -273,13 +273,12 @@ static class Program
 
     private static void OnConnected(ulong clientId)
     {
-        if (_network.IsServer && clientId != NetworkManager.ServerClientId)
+        // This game's own connection builds its ship; the host then seats whoever connected, itself included.
+        if (clientId == _network.LocalClientId)
         {
-            StartOfRound.Instance.OnClientConnect(clientId);
-            return;
+            Ship.Build();
+            Console.WriteLine(_network.IsServer ? $"You opened a lobby on port {_network.Port}." : $"You joined the lobby as client {clientId}.");
         }
-        Ship.Build();
-        Console.WriteLine(_network.IsServer ? $"You opened a lobby on port {_network.Port}." : $"You joined the lobby as client {clientId}.");
         if (_network.IsServer)
         {
             StartOfRound.Instance.OnClientConnect(clientId);

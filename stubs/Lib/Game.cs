@@ -918,11 +918,11 @@ public class ShipBuildModeManager : NetworkBehaviour
         }
         var camera = player.gameplayCamera.transform;
         if (!Physics.Raycast(camera.position, camera.forward, out var hit, 4f, placeableShipObjectsMask, QueryTriggerInteraction.Ignore)
-            || !hit.collider.gameObject.CompareTag("PlaceableObject") || hit.collider.GetComponent<PlaceableShipObject>() == null)
+            || !hit.collider.gameObject.CompareTag("PlaceableObject") || hit.collider.GetComponent<PlaceableShipObject>() is not { } placeable)
         {
             return;
         }
-        placingObject = hit.collider.GetComponent<PlaceableShipObject>();
+        placingObject = placeable;
         InBuildMode = true;
         Console.WriteLine($"Build mode: moving the {placingObject.name}.");
     }

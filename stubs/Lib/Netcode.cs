@@ -195,11 +195,15 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            var payload = new FastBufferWriter(64, Allocator.Temp, int.MaxValue);
-            payload.WriteValueSafe(messageName);
-            var body = messageStream.ToArray();
-            payload.WriteValueSafe(body.Length);
-            _manager.Send(clientId, NetworkManager.NamedFrame, payload.ToArray().Concat(body).ToArray());
+            _manager.Send(clientId, NetworkManager.NamedFrame, Pack(messageName, messageStream));
+        }
+
+        /// <summary>What travels: the name, then the message's bytes.</summary>
+        internal static byte[] Pack(string messageName, FastBufferWriter messageStream)
+        {
+            var name = new FastBufferWriter(64, Allocator.Temp, int.MaxValue);
+            name.WriteValueSafe(messageName);
+            return name.ToArray().Concat(messageStream.ToArray()).ToArray();
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
@@ -214,7 +218,6 @@ namespace Unity.Netcode
         internal void Receive(ulong sender, FastBufferReader reader)
         {
             reader.ReadValueSafe(out string name);
-            reader.ReadValueSafe(out int _);
             if (!_handlers.TryGetValue(name, out var handler))
             {
                 Console.WriteLine($"[Warning: Netcode] Dropped named message {name} from {sender}: no handler is registered");
@@ -355,6 +358,20 @@ namespace Unity.Netcode
             }
         }
 
+        /// <summary>Hands an RPC to its behaviour's handler, whether it came over a socket or from this game.</summary>
+        internal void ReceiveRpc(FastBufferReader reader, ulong sender)
+        {
+            reader.ReadValueSafe(out ulong objectId);
+            reader.ReadValueSafe(out int index);
+            reader.ReadValueSafe(out uint rpc);
+            if (!SpawnedObjects.TryGetValue(objectId, out var networkObject))
+            {
+                Console.WriteLine($"[Warning: Netcode] RPC {rpc} for unknown object {objectId} dropped");
+                return;
+            }
+            networkObject.GetComponents<NetworkBehaviour>()[index].__invoke(rpc, reader, sender);
+        }
+
         internal IEnumerable<ulong> RemoteClientIds() => IsServer ? _clients.Keys.ToList() : Enumerable.Empty<ulong>();
 
         private void Update()
@@ -399,15 +416,7 @@ namespace Unity.Netcode
                     CustomMessagingManager.Receive(sender, reader);
                     break;
                 case RpcFrame:
-                    reader.ReadValueSafe(out ulong objectId);
-                    reader.ReadValueSafe(out int index);
-                    reader.ReadValueSafe(out uint rpc);
-                    if (!SpawnedObjects.TryGetValue(objectId, out var networkObject))
-                    {
-                        Console.WriteLine($"[Warning: Netcode] RPC {rpc} for unknown object {objectId} dropped");
-                        return;
-                    }
-                    networkObject.GetComponents<NetworkBehaviour>()[index].__invoke(rpc, reader, sender);
+                    ReceiveRpc(reader, sender);
                     break;
                 case ClosedFrame when IsServer:
                     if (_clients.Remove(from.ClientId))
@@ -559,7 +568,7 @@ namespace Unity.Netcode
             var bytes = Serialise(hash, write);
             if (manager.IsServer)
             {
-                Deliver(hash, bytes, manager.LocalClientId);
+                manager.ReceiveRpc(new FastBufferReader(bytes, Allocator.Temp), manager.LocalClientId);
                 return;
             }
             manager.Send(NetworkManager.ServerClientId, NetworkManager.RpcFrame, bytes);
@@ -578,7 +587,7 @@ namespace Unity.Netcode
             {
                 manager.Send(id, NetworkManager.RpcFrame, bytes);
             }
-            Deliver(hash, bytes, manager.LocalClientId);
+            manager.ReceiveRpc(new FastBufferReader(bytes, Allocator.Temp), manager.LocalClientId);
         }
 
         private byte[] Serialise(uint hash, Action<FastBufferWriter> write)
@@ -589,16 +598,6 @@ namespace Unity.Netcode
             writer.WriteValueSafe(hash);
             write(writer);
             return writer.ToArray();
-        }
-
-        private void Deliver(uint hash, byte[] bytes, ulong sender)
-        {
-            var reader = new FastBufferReader(bytes, Allocator.Temp);
-            // The header is read as the receiving side reads it.
-            reader.ReadValueSafe(out ulong _);
-            reader.ReadValueSafe(out int _);
-            reader.ReadValueSafe(out uint _);
-            __invoke(hash, reader, sender);
         }
     }
 }

@@ -105,40 +105,38 @@ public sealed class Game : IDisposable
     public string Expect(string pattern, int seconds = 20)
     {
         var regex = new Regex(pattern);
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        lock (_lines)
+        string match = null;
+        WaitFor(() =>
         {
-            while (true)
+            for (; _cursor < _lines.Count; _cursor++)
             {
-                for (; _cursor < _lines.Count; _cursor++)
+                if (regex.IsMatch(_lines[_cursor]))
                 {
-                    if (regex.IsMatch(_lines[_cursor]))
-                    {
-                        return _lines[_cursor++];
-                    }
+                    match = _lines[_cursor++];
+                    return true;
                 }
-                var left = until - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero)
-                {
-                    throw new XunitException($"{Name}: no line matching '{pattern}' in {seconds}s. It printed:\n{string.Join("\n", _lines)}");
-                }
-                Monitor.Wait(_lines, left);
             }
-        }
+            return false;
+        }, $"no line matching '{pattern}'", seconds);
+        return match;
     }
 
     /// <summary>Waits until the game has printed the text anywhere, before or after the last match.</summary>
     public void Saw(string text, int seconds = 20)
+        => WaitFor(() => _lines.Any(l => l.Contains(text)), $"never printed '{text}'", seconds);
+
+    // Checks again each time the game prints a line, until the time limit.
+    private void WaitFor(Func<bool> found, string failure, int seconds)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         lock (_lines)
         {
-            while (!_lines.Any(l => l.Contains(text)))
+            while (!found())
             {
                 var left = until - DateTime.UtcNow;
                 if (left <= TimeSpan.Zero)
                 {
-                    throw new XunitException($"{Name} never printed '{text}':\n{string.Join("\n", _lines)}");
+                    throw new XunitException($"{Name}: {failure} in {seconds}s. It printed:\n{string.Join("\n", _lines)}");
                 }
                 Monitor.Wait(_lines, left);
             }

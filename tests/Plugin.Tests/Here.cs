@@ -80,14 +80,8 @@ public static class Here
     {
         var body = new FastBufferWriter(64, Allocator.Temp, 65536);
         write(body);
-        var writer = new FastBufferWriter(64, Allocator.Temp, 65536);
-        writer.WriteValueSafe(name);
-        writer.WriteValueSafe(body.Length);
-        foreach (var b in body.ToArray())
-        {
-            writer.WriteValueSafe(b);
-        }
-        NetworkManager.Singleton.CustomMessagingManager.Receive(sender, new FastBufferReader(writer, Allocator.Temp));
+        var packed = CustomMessagingManager.Pack(name, body);
+        NetworkManager.Singleton.CustomMessagingManager.Receive(sender, new FastBufferReader(packed, Allocator.Temp));
     }
 
     /// <summary>What the game and the plugin printed while the action ran.</summary>
