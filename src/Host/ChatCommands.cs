@@ -219,7 +219,7 @@ public static class ChatCommands
             return;
         }
 
-        if (!VoteManager.TryStart(VoteKind.Test, sender, ulong.MaxValue, out var failure))
+        if (!VoteManager.TryStart(VoteKind.Test, sender, VoteSnapshot.NoTarget, out var failure))
         {
             Reply(sender, failure);
         }

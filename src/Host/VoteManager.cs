@@ -89,8 +89,7 @@ namespace Hogtied.Host
         Starter = starter,
         StarterCooldownKey = cooldownKey,
         StarterName = Players.NameOf(starter),
-        // ulong.MaxValue marks "nobody".
-        Target = kind == VoteKind.Test ? ulong.MaxValue : target,
+        Target = kind == VoteKind.Test ? VoteSnapshot.NoTarget : target,
         TargetName = kind == VoteKind.Test ? TestTargetName : Players.NameOf(target),
         EndsAt = Time.realtimeSinceStartup + PluginConfig.VoteDurationSeconds.Value,
         Status = VoteStatus.Running
@@ -118,7 +117,7 @@ namespace Hogtied.Host
 
     /// <summary>
     /// A later ballot from the same voter replaces the earlier one. In a test vote the target is
-    /// ulong.MaxValue, so every connected player, starter included, may vote.
+    /// VoteSnapshot.NoTarget, so every connected player, starter included, may vote.
     /// </summary>
     public static bool TryCast(ulong voter, bool yes, out string error)
     {
