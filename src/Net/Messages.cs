@@ -142,8 +142,7 @@ public static class Messages
         // 516 bytes, well inside the 4096-byte limit.
         using var writer = new FastBufferWriter(64, Allocator.Temp, 4096);
         writer.WriteValueSafe(text, false);
-        // Client id 0 is the server.
-        nm.CustomMessagingManager.SendNamedMessage(Command, 0UL, writer, NetworkDelivery.ReliableSequenced);
+        nm.CustomMessagingManager.SendNamedMessage(Command, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
     }
 
     /// <summary>
@@ -215,7 +214,7 @@ public static class Messages
             return;
         }
 
-        HUDManager.Instance.AddChatMessage($"[Hogtied] {text}");
+        HUDManager.Instance.AddChatMessage(ChatCommands.Prefix + text);
     }
 
     internal static void HostTick()
@@ -419,7 +418,7 @@ public static class Messages
             using var writer = new FastBufferWriter(32, Allocator.Temp, 1024);
             // Must match the version the host compares against in OnHello.
             writer.WriteValueSafe("0.1.0", false);
-            nm.CustomMessagingManager.SendNamedMessage(Hello, 0UL, writer, NetworkDelivery.ReliableSequenced);
+            nm.CustomMessagingManager.SendNamedMessage(Hello, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             _helloSent = true;
             _helloSentAt = Time.realtimeSinceStartup;
             Plugin.Log.LogInfo("Sent hello to host");
