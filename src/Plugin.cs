@@ -30,7 +30,7 @@ namespace Hogtied
 
             // One module failing to install must not stop the others.
             Install(nameof(RpcGate), RpcGate.Install);
-            Install(nameof(Hogtied.Net.Messages), Hogtied.Net.Messages.Install);
+            Install(nameof(Messages), Messages.Install);
             Install(nameof(ChatCommands), ChatCommands.Install);
             Install(nameof(VoteManager), VoteManager.Install);
             Install(nameof(HostRejections), HostRejections.Install);

@@ -136,7 +136,7 @@ namespace Hogtied.Shared
             // instead of allocating up to 2^31 ids. At most 1024 ids are accepted per list.
             if (count < 0 || count > 1024)
             {
-                throw new System.InvalidOperationException($"Bad id count {count}");
+                throw new InvalidOperationException($"Bad id count {count}");
             }
             var ids = new ulong[count];
             for (int i = 0; i < count; i++) { r.ReadValueSafe(out ids[i]); }
