@@ -98,7 +98,6 @@ namespace Hogtied.Host
       if (kind != VoteKind.Test && starter != target)
         _vote.Ballots[starter] = true;
 
-      int secondsLeft = PluginConfig.VoteDurationSeconds.Value;
       string what = kind switch
       {
         VoteKind.Hogtie => $"{_vote.StarterName} wants to hogtie {_vote.TargetName}.",
@@ -107,7 +106,7 @@ namespace Hogtied.Host
           : $"{_vote.StarterName} wants to untie {_vote.TargetName}.",
         _ => $"{_vote.StarterName} started a test vote.",
       };
-      ChatCommands.Announce($"{what} F1 = yes, F2 = no, or type /yes or /no. {secondsLeft}s.");
+      ChatCommands.Announce($"{what} F1 = yes, F2 = no, or type /yes or /no. {PluginConfig.VoteDurationSeconds.Value}s.");
       Plugin.Log.LogInfo($"Vote {_vote.Id} started: {kind} {_vote.TargetName} by {_vote.StarterName}");
       // Evaluate runs at once because the starter's yes may already decide the vote. With two
       // players, hogtying the other leaves 1 eligible, needs 1, and passes immediately.
